@@ -1,0 +1,44 @@
+using System;
+using System.Windows.Forms;
+
+namespace Garletor.Tools.TaskRunner
+{
+	static class Program
+	{
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        [STAThread]
+        static void Main(string[] args)
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+
+            TaskRunnerForm trf = new TaskRunnerForm();
+            
+            Variables.Init();
+            Arguments a = new Arguments();
+
+            HandleArguments(args, a);
+
+            trf.Arguments = a;
+            trf.ShowDialog();
+        }
+
+        private static void HandleArguments(string[] args, Arguments arguments)
+        {
+            for (int i = 0; i < args.Length; i++)
+            {
+                // Only "-file" is recognised, in any case, and it takes the next argument as its
+                // path. Other switches and bare arguments are ignored.
+                if (args[i].StartsWith("-"))
+                {
+                    switch (args[i].Substring(1).ToLower())
+                    {
+                        case "file": i++; arguments.ConfigurationFile = args[i]; break;
+                    }
+                }
+            }
+        }
+    }
+}
