@@ -97,6 +97,8 @@ namespace Garletor.Tools.TaskRunner
                     // The log button stays disabled unless the runner collected at least one
                     // output line; a null log counts as empty.
                     this.SetLogButton(this._runner.Log != null && this._runner.Log.Count > 0);
+                    // Show Errors appears only when the runner collected at least one error.
+                    this.SetErrorButton(this._runner.Errors != null && this._runner.Errors.Count > 0);
                 }
             }
             else

@@ -110,8 +110,8 @@ namespace Garletor.Tools.TaskRunner
 			string system32Folder = System.Environment.GetFolderPath(Environment.SpecialFolder.System);
 			_Variables.Add("System32Folder", system32Folder);
 			
-			// Strips the last path segment, so "C:\Windows\system32" gives "C:\Windows".
-			string windowsFolder = system32Folder.Substring(0,system32Folder.LastIndexOf("\\"));
+			// The Windows folder itself, "C:\Windows", the parent of system32.
+			string windowsFolder = System.Environment.GetFolderPath(Environment.SpecialFolder.Windows);
 			_Variables.Add("WindowsFolder", windowsFolder);
 			
 			//.NET
@@ -362,7 +362,7 @@ namespace Garletor.Tools.TaskRunner
 		/// </summary>
 		private static void DetermineActiveVersion()
 		{
-			RegistryKey curVerKey = GetKey(Registry.ClassesRoot,"\\MultiTermIX.Application\\CurVer");
+			RegistryKey curVerKey = GetKey(Registry.ClassesRoot,"MultiTermIX.Application\\CurVer");
 			if(null == curVerKey)
 				return;
 			
