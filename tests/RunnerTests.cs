@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using NUnit.Framework;
@@ -81,6 +82,31 @@ namespace Garletor.Tools.TaskRunner.Tests
             StringAssert.Contains("start " + script, string.Join("\n", runner.Log));
             for (int i = 0; i < 50 && !File.Exists(marker); i++) Thread.Sleep(100);
             Assert.IsTrue(File.Exists(marker));
+        }
+
+        [Test]
+        public void ConditionRunsATaskOnlyWhileItsProcessRuns()
+        {
+            using (var sleeper = Process.Start("/bin/sleep", "30"))
+            {
+                try
+                {
+                    var runner = TaskFile.Run("<TaskGroup Name=\"Conditional\">"
+                        + "<Task><Command>echo</Command><Parameter>sleep runs</Parameter>"
+                        + "<Condition Name=\"Garletor.Tools.TaskRunner.ProcessIsRunningCondition\"><Parameter>SLEEP</Parameter></Condition></Task>"
+                        + "<Task><Command>false</Command>"
+                        + "<Condition Name=\"Garletor.Tools.TaskRunner.ProcessIsRunningCondition\"><Parameter>no-such-program.exe</Parameter></Condition></Task>"
+                        + "</TaskGroup>");
+
+                    Assert.IsTrue(runner.Success);
+                    Assert.IsEmpty(runner.Errors);
+                    StringAssert.Contains("sleep runs", string.Join("\n", runner.Log));
+                }
+                finally
+                {
+                    sleeper.Kill();
+                }
+            }
         }
     }
 }
