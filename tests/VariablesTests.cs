@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Microsoft.Win32;
 using NUnit.Framework;
 
 namespace Garletor.Tools.TaskRunner.Tests
@@ -40,6 +41,33 @@ namespace Garletor.Tools.TaskRunner.Tests
             Assert.IsFalse(Variables.GetCondition("IsVista"));
             Assert.AreEqual(IntPtr.Size == 8, Variables.GetCondition("IsWindows64"));
             Assert.AreEqual("/usr/share/applications", Variables.GetString("#StartMenuPrograms#"));
+        }
+
+        [Test]
+        public void Core2009PathsAreReadThroughTheAlternateRegistryKey()
+        {
+            // A 64-bit process looks under Wow6432Node, as the code does on 64-bit Windows.
+            var software = IntPtr.Size == 8 ? @"SOFTWARE\Wow6432Node" : "SOFTWARE";
+            var clsid = (IntPtr.Size == 8 ? @"Wow6432Node\CLSID" : "CLSID") + @"\{AA4CB820-AF6B-4966-B572-3856852B833F}";
+            Registry.LocalMachine.CreateSubKey(software + @"\Microsoft\Windows\CurrentVersion\Uninstall\{A1CC3003-50E3-4EBA-965A-377250B576BF}").Close();
+            using (var key = Registry.ClassesRoot.CreateSubKey(clsid + @"\InprocServer32"))
+                key.SetValue("CodeBase", "file:///C:/Program Files/GARLETOR/MultiTerm 2009 & Co/Core.dll");
+            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Components\105192BEA8539E65791ED756B561EC7F"))
+                key.SetValue("235754E5FE90C2D45847E9D0FB9915A7", @"C:\Program Files\GARLETOR\MultiTerm\MultiTerm.exe", RegistryValueKind.ExpandString);
+
+            Variables.Init();
+
+            Assert.AreEqual("MT SP3", Variables.GetString("#Core2009InstalledVersion#"));
+            Assert.AreEqual(@"C:\Program Files\GARLETOR\MultiTerm 2009 & Co", Variables.GetString("#Core2009InstallFolder#"));
+            Assert.AreEqual(@"C:\Program Files\GARLETOR\MultiTerm", Variables.GetString("#Mt2009InstallFolder#"));
+
+            Registry.ClassesRoot.DeleteSubKeyTree(clsid);
+            Variables.List.Clear();
+            Variables.Init();
+
+            Assert.IsTrue(Variables.GetCondition("Is2009Installed"));
+            Assert.IsFalse(Variables.List.ContainsKey("Core2009InstallFolder"));
+            Assert.IsFalse(Variables.List.ContainsKey("Core2009InstalledVersion"));
         }
     }
 }
