@@ -139,9 +139,8 @@ static char *attribute(const char *tag, const char *end, const char *name)
 {
 	char pattern[32];
 	snprintf(pattern, sizeof pattern, "%s=\"", name);
-	for (const char *at = tag; at && at < end; at++) {
-		at = strstr(at, pattern);
-		if (at && at < end && (at[-1] == ' ' || at[-1] == '\n' || at[-1] == '\t')) {
+	for (const char *at = strstr(tag, pattern); at && at < end; at = strstr(at + 1, pattern)) {
+		if (at[-1] == ' ' || at[-1] == '\n' || at[-1] == '\t') {
 			at += strlen(pattern);
 			char *value = strndup(at, strcspn(at, "\""));
 			unescape(value);
