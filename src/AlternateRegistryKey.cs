@@ -160,16 +160,15 @@ namespace Garletor.Tools.TaskRunner
 
             // The name map holds the upper-case hive names, such as "HKEY_LOCAL_MACHINE", so the
             // path is upper-cased before the lookup.
-            path = ExpandRootNames(path).ToUpper();
+            path = ExpandRootNames(path).ToUpperInvariant();
 
             string root = path.Contains("\\") ? path.Substring(0, path.IndexOf("\\")) : path;
 
             // A root that is not a known hive name throws KeyNotFoundException.
             RegistryHive hive = hiveNameEnumMap[root];
 
-            // With no backslash IndexOf returns -1, so the whole path becomes the subkey; "HKLM"
-            // gives root and subkey both "HKEY_LOCAL_MACHINE".
-            string subPath = path.Substring(path.IndexOf("\\") + 1);
+            // With no backslash the subkey is blank, so "HKLM" opens the hive itself.
+            string subPath = path.Contains("\\") ? path.Substring(path.IndexOf("\\") + 1) : "";
 
             try
             {
@@ -192,7 +191,8 @@ namespace Garletor.Tools.TaskRunner
             const uint KEY_WRITE          = 0x20006;
             if (keyName == null)
                 throw new ArgumentNullException("keyName");
-            if (keyName == "")
+            // A blank name is refused below an opened key; below a hive it opens the hive itself.
+            if (keyName == "" && baseKey < 0x80000000)
                 throw new ArgumentException(REPORT_BLANK_KEYNAME, "keyName");
             if (baseKey == 0)
                 throw new ArgumentException(REPORT_NO_KEY, "baseKey");
@@ -368,7 +368,13 @@ namespace Garletor.Tools.TaskRunner
                 result = RegQueryValueEx( handle.DangerousGetHandle(), valueName, IntPtr.Zero, ref valueKind, ref intData, ref dataLength);
                 returnValue = intData;
             }
-            else if (valueKind == RegistryValueKind.Binary)
+            else if (valueKind == RegistryValueKind.QWord)
+            {
+                result = GetBinaryValue(valueName, valueKind, out data, dataLength);
+                returnValue = BitConverter.ToInt64(data, 0);
+            }
+            // A value of no type (REG_NONE) is returned as its bytes, like a binary one.
+            else if (valueKind == RegistryValueKind.Binary || valueKind == RegistryValueKind.Unknown)
             {
                 result = GetBinaryValue(valueName, valueKind, out data, dataLength);
                 returnValue = data;
@@ -382,8 +388,8 @@ namespace Garletor.Tools.TaskRunner
                 {
                     string multiValue = DecodeString(data);
                     // Trailing nulls are already trimmed, so "a\0b\0\0" yields ["a","b"]. An empty
-                    // multi-string yields one empty string.
-                    returnValue = multiValue.Split(new char[] { '\0' });
+                    // multi-string yields an empty array.
+                    returnValue = multiValue.Length == 0 ? new string[0] : multiValue.Split(new char[] { '\0' });
                 }
             }
             else

@@ -65,11 +65,12 @@ namespace Garletor.Tools.TaskRunner
                 else
                 {
                     pro = System.Diagnostics.Process.Start(prop);
-                    pro.WaitForExit();
-                    // Output is read only after exit; a child that fills a redirected pipe can
-                    // block before it exits.
-                    error = pro.StandardError.ReadToEnd();
+                    // Both pipes are drained while the child runs, error on another task, so a
+                    // child that fills either of them is not left blocked.
+                    var errorRead = pro.StandardError.ReadToEndAsync();
                     log = command + " " + prop.Arguments + "\r\n" + pro.StandardOutput.ReadToEnd();
+                    pro.WaitForExit();
+                    error = errorRead.Result;
                 }
             }
             catch(Exception ex)
@@ -93,7 +94,9 @@ namespace Garletor.Tools.TaskRunner
                     }
                 }
             }
-            return ((string.IsNullOrWhiteSpace(command)) || (pro != null && pro.ExitCode == 0)) && result;
+            result = ((string.IsNullOrWhiteSpace(command)) || (pro != null && pro.ExitCode == 0)) && result;
+            if (pro != null) pro.Dispose();
+            return result;
         }
 
         private static string CreateArgument(string[] args)

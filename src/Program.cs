@@ -30,12 +30,13 @@ namespace Garletor.Tools.TaskRunner
             for (int i = 0; i < args.Length; i++)
             {
                 // Only "-file" is recognised, in any case, and it takes the next argument as its
-                // path. Other switches and bare arguments are ignored.
+                // path; with none after it, no file is set. Other switches and bare arguments are
+                // ignored.
                 if (args[i].StartsWith("-"))
                 {
-                    switch (args[i].Substring(1).ToLower())
+                    switch (args[i].Substring(1).ToLowerInvariant())
                     {
-                        case "file": i++; arguments.ConfigurationFile = args[i]; break;
+                        case "file": i++; if (i < args.Length) arguments.ConfigurationFile = args[i]; break;
                     }
                 }
             }

@@ -82,11 +82,13 @@ namespace Garletor.Tools.TaskRunner
                 }
                 catch (AggregateException ae)
                 {
-                    // Each inner failure is only written to the debug output; the dialog stays
-                    // open and the list keeps whatever icons were set before the failure.
+                    // The current row is marked bad and each inner failure joins the runner's
+                    // errors, so Show Errors appears and lists it.
+                    this.SetTaskIcon("Bad");
                     foreach (var ex in ae.InnerExceptions)
                     {
                         System.Diagnostics.Debug.WriteLine(ae.Message + " " + ex.Message);
+                        if (this._runner.Errors != null) this._runner.Errors.Add(ex.Message);
                     }
                 }
                 finally
@@ -488,21 +490,23 @@ namespace Garletor.Tools.TaskRunner
             }
             string log;
             string error;
+            bool result = true;
             foreach (var product in products)
             {
                 Debug.Print(String.Format("Remove product : {0}", product));
-                // The error and log of each uninstall are discarded, and Error and Log on this
-                // command are never set here.
-                Helper.RunProcess(Command, new String[] {
+                // The error and log of each uninstall are added to Error and Log, and any failed
+                // uninstall fails the command.
+                result &= Helper.RunProcess(Command, new String[] {
                     String.Format
                     (   
                         "/x {0} /passive /norestart", 
                         product
                     )
                 }, out error, out log);
+                this.Error += error;
+                this.Log += log;
             }
-            // Always reports success, whatever each uninstall returned.
-            return true;
+            return result;
         }        
     }
     /// <summary>

@@ -351,7 +351,10 @@ namespace Garletor.Tools.TaskRunner
 				key = GetKey(Registry.LocalMachine,
 				                       "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{" + guid + "}");
 				if(key !=  null)
+				{
+					key.Close();
 					return guid;
+				}
 			}
 			
 			return null;
@@ -543,6 +546,7 @@ namespace Garletor.Tools.TaskRunner
 					continue;
 				
 				object wordPath = officeKey.GetValue("Path");
+				officeKey.Close();
 				if(null == wordPath)
 					continue;
 				
@@ -553,6 +557,7 @@ namespace Garletor.Tools.TaskRunner
 				if(!(null == officeKey))
 				{
 					object userFolder = officeKey.GetValue("STARTUP-PATH");
+					officeKey.Close();
 					
 					if(!(null == userFolder))
 					{

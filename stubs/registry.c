@@ -3,7 +3,7 @@
  * the store that Microsoft.Win32.Registry keeps under Mono: the machine store in
  * $MONO_REGISTRY_PATH (else /etc/mono/registry), the current user's in ~/.mono/registry; each
  * key is a folder, its values are in values.xml. Key and value names match without regard to
- * case. Only string, expand-string and int values are read, as the program's paths need.
+ * case. Only string, expand-string, int and qword values are read, as the program's paths need.
  */
 #include <dirent.h>
 #include <pthread.h>
@@ -22,6 +22,7 @@
 #define REG_SZ 1
 #define REG_EXPAND_SZ 2
 #define REG_DWORD 4
+#define REG_QWORD 11
 #define MAX_HANDLES 1024
 
 static const char *hives[] = { "ClassesRoot", "CurrentUser", "LocalMachine", "Users",
@@ -258,6 +259,7 @@ int RegQueryValueEx(intptr_t key, const uint16_t *valueName, intptr_t reserved, 
 	int error = ERROR_SUCCESS, size = 0;
 	void *value = NULL;
 	int32_t number;
+	int64_t wide;
 	if (type && (strcmp(type, "string") == 0 || strcmp(type, "expand") == 0)) {
 		*kind = strcmp(type, "string") == 0 ? REG_SZ : REG_EXPAND_SZ;
 		value = utf8_to_utf16(text, &size);
@@ -267,6 +269,12 @@ int RegQueryValueEx(intptr_t key, const uint16_t *valueName, intptr_t reserved, 
 		value = malloc(sizeof number);
 		memcpy(value, &number, sizeof number);
 		size = sizeof number;
+	} else if (type && strcmp(type, "qword") == 0) {
+		*kind = REG_QWORD;
+		wide = strtoll(text, NULL, 10);
+		value = malloc(sizeof wide);
+		memcpy(value, &wide, sizeof wide);
+		size = sizeof wide;
 	} else
 		error = ERROR_NOT_SUPPORTED;
 	if (error == ERROR_SUCCESS) {

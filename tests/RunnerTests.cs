@@ -21,7 +21,7 @@ namespace Garletor.Tools.TaskRunner.Tests
             Assert.AreEqual("Cannot find configuration file: " + missing + ".", runner.LastError);
         }
 
-        [Test]
+        [Test, Timeout(30000)]
         public void ToolExitCodeDecidesItsGroupAndItsOutputReachesTheLog()
         {
             var runner = TaskFile.Run(
@@ -35,6 +35,12 @@ namespace Garletor.Tools.TaskRunner.Tests
             StringAssert.DoesNotContain("never run", log);
             Assert.AreEqual(1, runner.Errors.Count);
             StringAssert.Contains("Exit code = 1", runner.Errors[0]);
+
+            // More output than a pipe holds reaches the log whole, with no hang.
+            var longLine = new string('x', 100000);
+            runner = TaskFile.Run("<TaskGroup Name=\"Long\"><Task><Command>echo</Command><Parameter>" + longLine + "</Parameter></Task></TaskGroup>");
+            Assert.IsTrue(runner.Success);
+            StringAssert.Contains(longLine, string.Join("\n", runner.Log));
         }
 
         [Test]

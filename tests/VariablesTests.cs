@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using Microsoft.Win32;
 using NUnit.Framework;
 
@@ -68,6 +70,29 @@ namespace Garletor.Tools.TaskRunner.Tests
             Assert.IsTrue(Variables.GetCondition("Is2009Installed"));
             Assert.IsFalse(Variables.List.ContainsKey("Core2009InstallFolder"));
             Assert.IsFalse(Variables.List.ContainsKey("Core2009InstalledVersion"));
+        }
+
+        [Test]
+        public void AlternateRegistryKeyOpensAHiveReadsQWordsAndIgnoresTheCulture()
+        {
+            const string components = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Components\105192BEA8539E65791ED756B561EC7F";
+            using (var key = Registry.LocalMachine.CreateSubKey(components))
+                key.SetValue("Size", 5000000000L, RegistryValueKind.QWord);
+
+            using (var hive = AlternateRegistryKey.GetAlternateRegistryKey("HKLM"))
+            using (var key = hive.OpenSubKey(components))
+                Assert.AreEqual(5000000000L, key.GetValue("Size"));
+
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("tr-TR");
+            try
+            {
+                Assert.IsNotNull(AlternateRegistryKey.GetAlternateRegistryKey(@"HKLM\" + components));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
     }
 }
