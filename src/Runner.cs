@@ -21,7 +21,7 @@ namespace Garletor.Tools.TaskRunner
         private Dictionary<string, string> _tools;
         private List<Type> _commandTypes;
         private List<Type> _conditionTypes;
-        private List<string> _errorses;
+        private List<string> _errors;
         private List<string> _log;
         public event EventHandler<TaskGroupCompleteArgs> TaskGroupComplete;
         public List<string> Log
@@ -29,7 +29,7 @@ namespace Garletor.Tools.TaskRunner
             get { return _log; }
         }
 
-        public List<string> Errors { get { return _errorses; } }
+        public List<string> Errors { get { return _errors; } }
 
         public CancellationTokenSource CancellationTokenSource { get; set; }
 
@@ -92,7 +92,7 @@ namespace Garletor.Tools.TaskRunner
         /// </summary>
         public void Run()
         {
-            _errorses = new List<string>();
+            _errors = new List<string>();
             _log = new List<string>();
             // Stops at the first failed group; later groups never run and get no completion event.
             for (int groupIndex= 0 ;groupIndex < _taskGroups.Count ;groupIndex++)
@@ -109,7 +109,7 @@ namespace Garletor.Tools.TaskRunner
                 catch (Exception ex)
                 {
                     var errorMsg = string.Format("Errors when running task group: {0}", taskGroup.Name) + Environment.NewLine + ex.Message;
-                    _errorses.Add(errorMsg);
+                    _errors.Add(errorMsg);
                     _log.Add(errorMsg);
                     Success = false;
                     return;
@@ -148,7 +148,7 @@ namespace Garletor.Tools.TaskRunner
                 if (!string.IsNullOrWhiteSpace(command.Log)) _log.Add(command.Log);
                 if (!string.IsNullOrWhiteSpace(command.Error)) 
                 { 
-                    _errorses.Add(command.Error);
+                    _errors.Add(command.Error);
                     _log.Add(command.Error);
                 }
                 if (!result)
