@@ -42,10 +42,10 @@ namespace Garletor.Tools.TaskRunner
                 if (handle == IntPtr.Zero)
                     return false;
 
-                const int hresultSuccess = 0;
+                const int errorSuccess = 0;
                 // RegCloseKey returns a Win32 error code; 0 is ERROR_SUCCESS. On failure the
                 // handle field is left as it was.
-                if (RegCloseKey(handle) != hresultSuccess)
+                if (RegCloseKey(handle) != errorSuccess)
                     return false;
                 handle = IntPtr.Zero;
                 return true;
@@ -241,7 +241,7 @@ namespace Garletor.Tools.TaskRunner
             List<string> names = new List<string>();
             int result;
             int index = 0;
-            // Count up to find out when RegEmumKey returns non-zero
+            // Count up to find out when RegEnumKey returns non-zero
             // A linear search of subkeys is unavoidable since there is no API
             // that allows for random access of a collection of subkeys.
             while (true)
