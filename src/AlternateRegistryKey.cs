@@ -492,11 +492,9 @@ namespace Garletor.Tools.TaskRunner
 
         private int GetBinaryValue(string valueName, RegistryValueKind type, out byte[] data, int size)
         {
-            byte[] blob = new byte[size];
+            data = new byte[size];
             // size is updated by the call, but the array keeps the length from the first query.
-            int result = RegQueryValueEx( handle.DangerousGetHandle(), valueName, IntPtr.Zero, ref type, blob, ref size);
-            data = blob;
-            return result;
+            return RegQueryValueEx( handle.DangerousGetHandle(), valueName, IntPtr.Zero, ref type, data, ref size);
         }
  
         public void Dispose()

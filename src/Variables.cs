@@ -250,8 +250,7 @@ namespace Garletor.Tools.TaskRunner
 			}
 			
 			// Returns null when the key does not exist; callers test for null.
-			RegistryKey key = root.OpenSubKey(path);
-			return key;
+			return root.OpenSubKey(path);
 		}
 		
 		/// <summary>
@@ -270,8 +269,7 @@ namespace Garletor.Tools.TaskRunner
 			
 			// Paths here carry a hive prefix such as "HKCR\" or "HKLM\", unlike GetKey, which
 			// takes the root separately.
-			AlternateRegistryKey alt = AlternateRegistryKey.GetAlternateRegistryKey(path);
-			return alt;
+			return AlternateRegistryKey.GetAlternateRegistryKey(path);
 		}
 		
 		/// <summary>
