@@ -143,14 +143,14 @@ namespace Garletor.Tools.TaskRunner
 			if(GetCondition("Is2009Installed")) Get2009Paths();
 			if(GetCondition("IsStudio2009Installed")) GetStudio2009Paths();
 			
-			// Overrides are read last so that values in variables.xml replace any detected value
-			// of the same name.
 			DetermineActiveVersion();
 
 			DetermineTemplateFolder();
 			
 			DetermineToolFolder();
 			
+			// Overrides are read last so that values in variables.xml replace any detected value
+			// of the same name.
 			ReadOverrides();
 		}
 		
